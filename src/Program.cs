@@ -1,0 +1,94 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Windows;
+
+namespace FileAccessNativeMessaging
+{
+    using Newtonsoft.Json;
+
+    class Program
+    {
+        private static Application WindowApplication { get; set; }
+        private static Window MainWindow { get; set; }
+
+        [STAThread]
+        internal static void Main(string[] args)
+        {
+            if (args.Length != 0)
+            {
+                if (args[0].ToLowerInvariant() == "-activate" || args[0].ToLowerInvariant() == "-deactivate")
+                {
+                    var intFreeConsoleReturn = UnsafeNativeMethods.FreeConsole();
+                    var isActivation = args[0].ToLowerInvariant() == "-activate";
+                    DoActivate(isActivation);
+                }
+                else
+                {
+                    var extension = string.Empty;
+                    if (args[0].Contains("chrome-extension"))
+                    {
+                        var temp = args[0];
+                        extension = temp.Split(':')[1].Trim('/');
+                    }
+                    else
+                    {
+                        extension = args[1];
+                    }
+
+                    if (!(string.IsNullOrEmpty(extension) || !CommonConstants.Extensions.Contains(extension)))
+                    {
+                        FileAcces browser = new FileAcces();
+                        string message;
+                        if ((message = Read()) != null)
+                        {
+                            try
+                            {
+                                if (File.Exists("isdebug.txt"))
+                                {
+                                    File.AppendAllText("kkm-debug.txt", message + Environment.NewLine);
+                                }
+
+                            }
+                            catch (Exception)
+                            {
+                            }
+                            browser.OnMessage(message);
+                        }
+                    }
+                }
+            }
+        }
+
+        // Do license activation/deactivation.
+        private static void DoActivate(bool isActivate = true)
+        {
+            WindowApplication = new Application();
+            WindowApplication.Run(MainWindow = new ActivationWindow(isActivate));
+        }
+
+        internal static string Read()
+        {
+            string input;
+            using (Stream stdin = Console.OpenStandardInput())
+            {
+                byte[] bytes = new byte[4];
+                stdin.Read(bytes, 0, 4);
+                int length = BitConverter.ToInt32(bytes, 0);
+
+                char[] buffer = new char[length];
+                using (StreamReader sr = new StreamReader(stdin))
+                {
+                    if (sr.Peek() >= 0)
+                    {
+                        sr.Read(buffer, 0, buffer.Length);
+                    }
+                }
+
+                input = new string(buffer);
+            }
+
+            return input;
+        }
+    }
+}
