@@ -140,9 +140,9 @@ namespace FileAccessNativeMessaging
             var arguments = string.Format("/rrn {0} /sn {1} /ss /a /pd \"iMacros\" /url \"http://license.example/pla/activation.aspx\" /lo \"{2}\"", "1441", serial,
                 licenseFilePath);
             var ipsLibraryPath = Path.Combine(licensePath, Constants.Ipsactive);
-            if (!File.Exists(ipsLibraryPath))
+            var sourceIpsactivePath = Path.Combine(GetAssemblyPath(), Constants.Ipsactive);
+            if (!File.Exists(ipsLibraryPath) && File.Exists(sourceIpsactivePath))
             {
-                var sourceIpsactivePath = Path.Combine(GetAssemblyPath(), Constants.Ipsactive);
                 File.Copy(sourceIpsactivePath, ipsLibraryPath, true);
             }
             
