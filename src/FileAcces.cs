@@ -46,7 +46,7 @@ namespace FileAccessNativeMessaging
                     switch (method)
                     {
                         case "node_isWritable":
-                            if (File.Exists(nodePath))
+                            if (File.Exists(nodePath) || Directory.Exists(nodePath))
                             {
                                 try
                                 {
@@ -59,6 +59,10 @@ namespace FileAccessNativeMessaging
                                 {
                                     SendErrorMessage(method, ex.Message);
                                 }
+                            }
+                            else
+                            {
+                                SendMessage(new JObject(new JProperty("isWritable", false)));
                             }
                             break;
                         case "node_remove":
@@ -117,6 +121,7 @@ namespace FileAccessNativeMessaging
                                         ext = ".png";
                                         break;
                                     case "image/jpg":
+                                    case "image/jpeg":
                                         ext = ".jpg";
                                         break;
                                     default:
@@ -134,7 +139,7 @@ namespace FileAccessNativeMessaging
                                     System.IO.File.WriteAllBytes(nodePath, b);
                                     SendMessage(returnMessage);
                                 }
-                                catch (ArgumentException ex)
+                                catch (Exception ex)
                                 {
                                     SendErrorMessage(method, ex.Message);
                                 }
@@ -429,6 +434,11 @@ namespace FileAccessNativeMessaging
                         var destFile = Path.Combine(targetPath, fileName);
                         File.Copy(s, destFile, true);
                     }
+
+                    foreach (string d in Directory.GetDirectories(sourcePath))
+                    {
+                        CopyNode(d, Path.Combine(targetPath, Path.GetFileName(d)));
+                    }
                 }
             }
             else
@@ -453,7 +463,16 @@ namespace FileAccessNativeMessaging
 
         private static bool RemoveNode(string path)
         {
-            FileAttributes attributes = File.GetAttributes(path);
+            FileAttributes attributes;
+            try
+            {
+                attributes = File.GetAttributes(path);
+            }
+            catch
+            {
+                return false;
+            }
+
             bool isReadonly = (attributes & FileAttributes.ReadOnly) == FileAttributes.ReadOnly;
             if (isReadonly)
             {

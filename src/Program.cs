@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Text;
 using System.Windows;
 
 namespace FileAccessNativeMessaging
@@ -33,7 +34,7 @@ namespace FileAccessNativeMessaging
                     }
                     else
                     {
-                        extension = args[1];
+                        extension = args.Length > 1 ? args[1] : string.Empty;
                     }
 
                     if (!(string.IsNullOrEmpty(extension) || !CommonConstants.Extensions.Contains(extension)))
@@ -76,16 +77,10 @@ namespace FileAccessNativeMessaging
                 stdin.Read(bytes, 0, 4);
                 int length = BitConverter.ToInt32(bytes, 0);
 
-                char[] buffer = new char[length];
-                using (StreamReader sr = new StreamReader(stdin))
+                using (var reader = new BinaryReader(stdin))
                 {
-                    if (sr.Peek() >= 0)
-                    {
-                        sr.Read(buffer, 0, buffer.Length);
-                    }
+                    input = Encoding.UTF8.GetString(reader.ReadBytes(length));
                 }
-
-                input = new string(buffer);
             }
 
             return input;

@@ -47,6 +47,8 @@ namespace FileAccessNativeMessaging.Tests
             Assert.False((bool)Call("node_isDir", file)["isDir"]);
             Assert.True((bool)Call("node_isReadable", file)["isReadable"]);
             Assert.True((bool)Call("node_isWritable", file)["isWritable"]);
+            Assert.True((bool)Call("node_isWritable", folder)["isWritable"]);
+            Assert.False((bool)Call("node_isWritable", Path.Combine(root, "none"))["isWritable"]);
             Assert.Equal(2, Call("getNodesInDir", root)["nodes"].Count());
             var folders = Send(new { method = "getNodesInDir", node = new { _path = root }, filter = ":is_dir" })["nodes"];
             Assert.Equal(folder, (string)folders.Single()["_path"]);
@@ -70,8 +72,12 @@ namespace FileAccessNativeMessaging.Tests
             Assert.Empty(Call("makeDirectory", folder));
             var file = Path.Combine(folder, "a.txt");
             File.WriteAllText(file, "x");
+            File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(folder, "inner")).FullName, "b.txt"), "y");
             var copy = Path.Combine(root, "copy", "a.txt");
             Assert.Empty(Send(new { method = "node_copyTo", src = new { _path = file }, dst = new { _path = copy } }));
+            var tree = Path.Combine(root, "tree");
+            Assert.Empty(Send(new { method = "node_copyTo", src = new { _path = folder }, dst = new { _path = tree } }));
+            Assert.Equal("y", File.ReadAllText(Path.Combine(tree, "inner", "b.txt")));
             var moved = Path.Combine(root, "moved");
             Assert.Empty(Send(new { method = "node_moveTo", src = new { _path = folder }, dst = new { _path = moved } }));
             Assert.True(File.Exists(Path.Combine(moved, "a.txt")));
@@ -111,13 +117,16 @@ namespace FileAccessNativeMessaging.Tests
             var image = Path.Combine(root, "shot.png");
             Assert.Equal("writeImageToFile => Unsupported encoding hex", (string)Image(image, "00", "hex", "image/png")["error"]);
             Assert.Equal("writeImageToFile => Unsupported MIME type image/gif", (string)Image(image, "AA==", "base64", "image/gif")["error"]);
+            Assert.StartsWith("writeImageToFile => ", (string)Image(image, "not base64", "base64", "image/png")["error"]);
             Assert.False(File.Exists(image));
         }
 
         [Fact]
         public void AnswersErrorsForMissingAndReadOnlyFiles()
         {
-            Assert.StartsWith("readTextFile => ", (string)Call("readTextFile", Path.Combine(root, "none.txt"))["error"]);
+            var missing = Path.Combine(root, "none.txt");
+            Assert.StartsWith("readTextFile => ", (string)Call("readTextFile", missing)["error"]);
+            Assert.Equal($"node_remove => Cannot remove {missing}", (string)Call("node_remove", missing)["error"]);
 
             var locked = Path.Combine(root, "locked.txt");
             File.WriteAllText(locked, "x");
