@@ -29,7 +29,7 @@ namespace FileAccessNativeMessaging
                 return;
             }
 
-            var method = ((JToken)jsonrxObj?.GetValue("method", StringComparison.InvariantCultureIgnoreCase))?.ToString() ?? string.Empty;
+            var method = jsonrxObj?.GetValue("method", StringComparison.InvariantCultureIgnoreCase)?.ToString() ?? string.Empty;
             JObject returnMessage = new JObject();
             if (!string.IsNullOrEmpty(method))
             {
@@ -41,7 +41,7 @@ namespace FileAccessNativeMessaging
                 else
                 {
                     var nodeObj = (JObject)jsonrxObj["node"];
-                    var nodePath = ((JToken)nodeObj?.GetValue("_path"))?.ToString();
+                    var nodePath = nodeObj?.GetValue("_path")?.ToString();
 
                     switch (method)
                     {
@@ -104,7 +104,7 @@ namespace FileAccessNativeMessaging
 
                             break;
                         case "writeImageToFile":
-                            var imgData = ((JObject)jsonrxObj["imageData"]);
+                            var imgData = (JObject)jsonrxObj["imageData"];
                             var imgValue = imgData.GetValue("image").ToString();
                             var imgEncoding = imgData.GetValue("encoding").ToString();
                             var imgMimeType = imgData.GetValue("mimeType").ToString();
@@ -152,8 +152,8 @@ namespace FileAccessNativeMessaging
                             {
                                 var srcObj = (JObject)jsonrxObj["src"];
                                 var dstObj = (JObject)jsonrxObj["dst"];
-                                var mvSrcPath = ((JToken)srcObj?.GetValue("_path"))?.ToString();
-                                var mvDstPath = ((JToken)dstObj?.GetValue("_path"))?.ToString();
+                                var mvSrcPath = srcObj?.GetValue("_path")?.ToString();
+                                var mvDstPath = dstObj?.GetValue("_path")?.ToString();
 
                                 MoveNode(mvSrcPath, mvDstPath);
                                 SendMessage(returnMessage);
@@ -171,7 +171,7 @@ namespace FileAccessNativeMessaging
                         case "getNodesInDir":
                             try
                             {
-                                var filter = ((JToken)jsonrxObj.GetValue("filter"))?.ToString();
+                                var filter = jsonrxObj.GetValue("filter")?.ToString();
                                 var nodeResult = GetChildren(nodePath, filter);
                                 returnMessage = new JObject(new JProperty("nodes", nodeResult));
                                 SendMessage(returnMessage);
@@ -185,7 +185,7 @@ namespace FileAccessNativeMessaging
                         case "getDefaultDir":
                             try
                             {
-                                var dirName = ((JToken)jsonrxObj.GetValue("name"))?.ToString();
+                                var dirName = jsonrxObj.GetValue("name")?.ToString();
                                 var dirPath = GetDefaultDir(dirName);
                                 var preferencesObject = new JObject(new JProperty("node", new JObject(new JProperty("_path", dirPath))));
                                 SendMessage(preferencesObject);
@@ -239,8 +239,8 @@ namespace FileAccessNativeMessaging
                             {
                                 var srcObj = (JObject)jsonrxObj["src"];
                                 var dstObj = (JObject)jsonrxObj["dst"];
-                                var cpSrcPath = ((JToken)srcObj?.GetValue("_path"))?.ToString();
-                                var cpDstPath = ((JToken)dstObj?.GetValue("_path"))?.ToString();
+                                var cpSrcPath = srcObj?.GetValue("_path")?.ToString();
+                                var cpDstPath = dstObj?.GetValue("_path")?.ToString();
 
                                 CopyNode(cpSrcPath, cpDstPath);
                                 SendMessage(returnMessage);
