@@ -92,8 +92,8 @@ namespace FileAccessNativeMessaging
                         case "node_isDir":
                             try
                             {
-                                var isDir = (File.GetAttributes(nodePath) & System.IO.FileAttributes.Directory) ==
-                                            System.IO.FileAttributes.Directory;
+                                var isDir = (File.GetAttributes(nodePath) & FileAttributes.Directory) ==
+                                            FileAttributes.Directory;
                                 returnMessage = new JObject(new JProperty("isDir", isDir));
                                 SendMessage(returnMessage);
                             }
@@ -136,7 +136,7 @@ namespace FileAccessNativeMessaging
                                         nodePath = Path.ChangeExtension(nodePath, ext);
                                     }
                                     var b = Convert.FromBase64String(imgValue);
-                                    System.IO.File.WriteAllBytes(nodePath, b);
+                                    File.WriteAllBytes(nodePath, b);
                                     SendMessage(returnMessage);
                                 }
                                 catch (Exception ex)
@@ -311,7 +311,7 @@ namespace FileAccessNativeMessaging
             {
                 if (File.Exists("isdebug.txt"))
                 {
-                    File.AppendAllText("SendMessage.txt", json.ToString(Newtonsoft.Json.Formatting.None) + Environment.NewLine);
+                    File.AppendAllText("SendMessage.txt", json.ToString(Formatting.None) + Environment.NewLine);
                 }
             }
             catch
@@ -319,7 +319,7 @@ namespace FileAccessNativeMessaging
 
             }
 
-            var output = Encoding.UTF8.GetBytes(json.ToString(Newtonsoft.Json.Formatting.None));
+            var output = Encoding.UTF8.GetBytes(json.ToString(Formatting.None));
             using (var stdout = Console.OpenStandardOutput())
             {
                 stdout.WriteByte((byte)((output.Length >> 0) & 0xFF));
@@ -340,7 +340,7 @@ namespace FileAccessNativeMessaging
                 using (var logWriter =
                     new StreamWriter(Path.Combine(RegistrySettings.FolderLogs, "FileAccessNativeMessaging.log"), true, Encoding.UTF8))
                 {
-                    var fullMessage = $"{DateTime.Now} PID:{System.Diagnostics.Process.GetCurrentProcess().Id} {message}";
+                    var fullMessage = $"{DateTime.Now} PID:{Process.GetCurrentProcess().Id} {message}";
                     logWriter.WriteLine(fullMessage);
                     logWriter.Close();
                 }
@@ -412,7 +412,7 @@ namespace FileAccessNativeMessaging
 
         private static void WriteTextFile(string path, string data, bool append = false)
         {
-            Directory.CreateDirectory(System.IO.Path.GetDirectoryName(path));
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
             using (var fs = new StreamWriter(path, append, Encoding.UTF8))
             {
                 fs.Write(data.ToString());
@@ -421,7 +421,7 @@ namespace FileAccessNativeMessaging
 
         private static void CopyNode(string sourcePath, string targetPath)
         {
-            if ((File.GetAttributes(sourcePath) & System.IO.FileAttributes.Directory) == System.IO.FileAttributes.Directory)
+            if ((File.GetAttributes(sourcePath) & FileAttributes.Directory) == FileAttributes.Directory)
             {
                 Directory.CreateDirectory(targetPath);
 
@@ -443,20 +443,20 @@ namespace FileAccessNativeMessaging
             }
             else
             {
-                Directory.CreateDirectory(System.IO.Path.GetDirectoryName(targetPath));
+                Directory.CreateDirectory(Path.GetDirectoryName(targetPath));
                 File.Copy(sourcePath, targetPath, true);
             }
         }
 
         private static void MoveNode(string sourcePath, string targetPath)
         {
-            if ((File.GetAttributes(sourcePath) & System.IO.FileAttributes.Directory) == System.IO.FileAttributes.Directory)
+            if ((File.GetAttributes(sourcePath) & FileAttributes.Directory) == FileAttributes.Directory)
             {
                 Directory.Move(sourcePath, targetPath);
             }
             else
             {
-                Directory.CreateDirectory(System.IO.Path.GetDirectoryName(targetPath));
+                Directory.CreateDirectory(Path.GetDirectoryName(targetPath));
                 File.Move(sourcePath, targetPath);
             }
         }
