@@ -135,8 +135,7 @@ namespace FileAccessNativeMessaging
                                     {
                                         nodePath = Path.ChangeExtension(nodePath, ext);
                                     }
-                                    var b = Convert.FromBase64String(imgValue);
-                                    File.WriteAllBytes(nodePath, b);
+                                    File.WriteAllBytes(nodePath, Convert.FromBase64String(imgValue));
                                     SendMessage(returnMessage);
                                 }
                                 catch (Exception ex)
@@ -353,8 +352,7 @@ namespace FileAccessNativeMessaging
 
         private static void SendErrorMessage(string message)
         {
-            JObject jsontx = new JObject(new JProperty("error", message));
-            SendMessage(jsontx);
+            SendMessage(new JObject(new JProperty("error", message)));
         }
 
         private static void SendErrorMessage(string method, string message)
@@ -406,8 +404,7 @@ namespace FileAccessNativeMessaging
                 }
             }
 
-            var result = JArray.FromObject(ret);
-            return result;
+            return JArray.FromObject(ret);
         }
 
         private static void WriteTextFile(string path, string data, bool append = false)
@@ -415,7 +412,7 @@ namespace FileAccessNativeMessaging
             Directory.CreateDirectory(Path.GetDirectoryName(path));
             using (var fs = new StreamWriter(path, append, Encoding.UTF8))
             {
-                fs.Write(data.ToString());
+                fs.Write(data);
             }
         }
 
@@ -483,8 +480,7 @@ namespace FileAccessNativeMessaging
             {
                 try
                 {
-                    var delfile = new FileInfo(path);
-                    delfile.Delete();
+                    new FileInfo(path).Delete();
                 }
                 catch
                 {
@@ -496,8 +492,7 @@ namespace FileAccessNativeMessaging
             {
                 try
                 {
-                    var delfile = new DirectoryInfo(path);
-                    delfile.Delete(true);
+                    new DirectoryInfo(path).Delete(true);
                 }
                 catch
                 {
