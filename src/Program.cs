@@ -20,7 +20,7 @@ namespace FileAccessNativeMessaging
             {
                 if (args[0].ToLowerInvariant() == "-activate" || args[0].ToLowerInvariant() == "-deactivate")
                 {
-                    var intFreeConsoleReturn = UnsafeNativeMethods.FreeConsole();
+                    UnsafeNativeMethods.FreeConsole();
                     var isActivation = args[0].ToLowerInvariant() == "-activate";
                     DoActivate(isActivation);
                 }
@@ -29,8 +29,7 @@ namespace FileAccessNativeMessaging
                     var extension = string.Empty;
                     if (args[0].Contains("chrome-extension"))
                     {
-                        var temp = args[0];
-                        extension = temp.Split(':')[1].Trim('/');
+                        extension = args[0].Split(':')[1].Trim('/');
                     }
                     else
                     {
@@ -39,7 +38,7 @@ namespace FileAccessNativeMessaging
 
                     if (!(string.IsNullOrEmpty(extension) || !CommonConstants.Extensions.Contains(extension)))
                     {
-                        FileAcces browser = new FileAcces();
+                        var fileAccess = new FileAcces();
                         string message;
                         if ((message = Read()) != null)
                         {
@@ -54,7 +53,7 @@ namespace FileAccessNativeMessaging
                             catch (Exception)
                             {
                             }
-                            browser.OnMessage(message);
+                            fileAccess.OnMessage(message);
                         }
                     }
                 }
