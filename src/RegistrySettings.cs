@@ -42,8 +42,8 @@ namespace FileAccessNativeMessaging
             {
                 // Personal is the user's documents folder, so defaults fall under
                 // Documents\<product name>.
-                string exePath = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
-                return Path.Combine(exePath, Constants.ProductName);
+                string documentsPath = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
+                return Path.Combine(documentsPath, Constants.ProductName);
             }
         }
 
@@ -140,11 +140,10 @@ namespace FileAccessNativeMessaging
         {
             try
             {
-                const string keyPath = Constants.AppPath;
                 // The 32-bit view makes 32-bit and 64-bit processes use the same key.
                 var userRoot = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.CurrentUser,
                     Microsoft.Win32.RegistryView.Registry32);
-                using (Microsoft.Win32.RegistryKey mKey = userRoot.OpenSubKey(keyPath))
+                using (Microsoft.Win32.RegistryKey mKey = userRoot.OpenSubKey(Constants.AppPath))
                 {
                     // Any failure, including a missing key, returns empty; non-string values also
                     // read as empty.
@@ -162,11 +161,10 @@ namespace FileAccessNativeMessaging
         {
             try
             {
-                const string keyPath = Constants.AppPath;
                 var userRoot = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.CurrentUser,
                     Microsoft.Win32.RegistryView.Registry32);
                 // CreateSubKey opens the key for writing and creates it if it is absent.
-                using (Microsoft.Win32.RegistryKey mKey = userRoot.CreateSubKey(keyPath))
+                using (Microsoft.Win32.RegistryKey mKey = userRoot.CreateSubKey(Constants.AppPath))
                 {
                     mKey.SetValue(name, value);
                     return true;
