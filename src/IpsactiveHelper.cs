@@ -17,7 +17,7 @@ namespace FileAccessNativeMessaging
         /// <summary>
         /// Gets the default name for storing the license file.
         /// </summary>
-        public static string LicenseFileName => "iMacrosFileAccessLicense.txt";
+        public static string LicenseFileName => Constants.LicenseFile;
 
         /// <summary>
         /// Gets the path of the assembly.
@@ -201,21 +201,13 @@ namespace FileAccessNativeMessaging
             string licenseFolderPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Progress", "iMacros");
             try
             {
-                try
-                {
-                    Directory.CreateDirectory(licenseFolderPath);
-                }
-                catch (Exception)
-                {
-                    var newPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),
-                        $".{"Progress"}");
-                    Directory.CreateDirectory(newPath);
-                    licenseFolderPath = newPath;
-                }
+                Directory.CreateDirectory(licenseFolderPath);
             }
             catch (Exception)
             {
-                throw;
+                var newPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".Progress");
+                Directory.CreateDirectory(newPath);
+                licenseFolderPath = newPath;
             }
 
             return licenseFolderPath;
